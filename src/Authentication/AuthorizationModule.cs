@@ -41,7 +41,7 @@ namespace Milerel.DataServices.Core.Authentication
 
                     String[] credentials = authString.Split(':');
 
-                    List<EntityAuthenRequirementCache.ReqElementDetails> elementAuthDetailsList = EntityAuthenRequirementCache.authCache[HttpContext.Current.Request.ServerVariables[EntityAuthenRequirementCache.REQUEST_CACHE_KEY]].Item2;
+                    List<EntityAuthenRequirementCache.ReqElementDetails> elementAuthDetailsList = EntityAuthenRequirementCache.authCache[(string)HttpContext.Current.Items[EntityAuthenRequirementCache.REQUEST_CACHE_KEY]].Item2;
 
                     foreach (EntityAuthenRequirementCache.ReqElementDetails elementAuthDetail in elementAuthDetailsList)
                     {

@@ -1,4 +1,3 @@
-using Milerel.DataServices.Common;
 using Milerel.DataServices.Common.Exceptions;
 using Milerel.DataServices.Common.Helpers;
 using Milerel.DataServices.Common.ServiceInfoDefinition;
@@ -28,7 +27,7 @@ namespace Milerel.DataServices.Core.Authentication
             List<string> result = GetElementHierarchyFromAbsolutionUrl(uri);
             string cacheKey = string.Join("/", result);
 
-            HttpContext.Current.Request.ServerVariables[REQUEST_CACHE_KEY] = cacheKey;
+            HttpContext.Current.Items[REQUEST_CACHE_KEY] = cacheKey;
 
             if (!authCache.ContainsKey(cacheKey))
             {
@@ -96,7 +95,7 @@ namespace Milerel.DataServices.Core.Authentication
             {
                 if (elementNames != null && elementNames.Count > 0)
                 {
-                    pathUriOrganizer = TIMSS.Global.ServiceInformation(ReflectionHelper.ServiceNamespaces[GetDataServiceName()]);
+                    pathUriOrganizer = ReflectionHelper.ServiceInformation(ReflectionHelper.ServiceNamespaces[GetDataServiceName()]);
 
                     int currentElementIndex = elementNames.Count - 1;
                     Entity entity;

@@ -92,7 +92,7 @@ namespace Milerel.DataServices.Core.Authentication
                     }
                     HttpContext.Current.Request.Cookies.Add(new HttpCookie("ASP.NET_SessionId", "MilerelSessionReuse"));
 
-                    if (anonymousAccessRestricted && app.User == null)
+                    if (anonymousAccessRestricted && app.Context.User == null)
                     {
                         if (!TryAuthenticate(app))
                         {
@@ -178,6 +178,7 @@ namespace Milerel.DataServices.Core.Authentication
             context.Response.StatusDescription = "Unauthorized";
             context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"Secure Area\"");
             context.Response.Write("You need to authenticate prior to accessing Milerel data.");
+            context.CompleteRequest();
             context.Response.End();
         }
 
