@@ -179,7 +179,6 @@ namespace Milerel.DataServices.Core.Authentication
             context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"Secure Area\"");
             context.Response.Write("You need to authenticate prior to accessing Milerel data.");
             context.CompleteRequest();
-            context.Response.End();
         }
 
         private bool TryAuthenticate(HttpApplication context)
