@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Text;
 
 namespace Milerel.DataServices.Common.Interfaces
 {
@@ -36,12 +35,7 @@ namespace Milerel.DataServices.Common.Interfaces
 
         public string GetHexString(byte[] bytes)
         {
-            if (bytes == null)
-                return null;
-            var hex = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes)
-                hex.Append(b.ToString("X2"));
-            return hex.ToString();
+            return bytes == null ? null : BitConverter.ToString(bytes).Replace("-", string.Empty);
         }
     }
 
