@@ -29,6 +29,7 @@ namespace Milerel.DataServices.Tests
         public void PricingInfosOfAProductAreItsListRates()
         {
             Assert.Equal("BOOK100/LIST/STD=50.00 BOOK100/LIST/RUSH=65.00", Rates(GetData("ProductPricingInfos", Filter("ProductId", "BOOK100"))));
+            Assert.Equal("BOOK100/LIST/STD=50.00 BOOK100/LIST/RUSH=65.00 SUB300/LIST/1YR=120.00 SUB300/LIST/2YR=220.00", Rates(GetData("ProductPricingInfos", Filter("ProductId", "BOOK100"), Filter("ProductId", "SUB300", "Or"))));
         }
 
         [Fact]

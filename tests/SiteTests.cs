@@ -38,6 +38,7 @@ namespace Milerel.DataServices.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
             Assert.StartsWith("Basic", Header(anonymous, "WWW-Authenticate"));
             Assert.Equal(HttpStatusCode.Unauthorized, Send("customer.svc/Customers", "alice", "wrong").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("customer.SVC/Customers").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("customer.svc/Customers", "alice", "secret").StatusCode);
         }
 
@@ -50,6 +51,7 @@ namespace Milerel.DataServices.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, Send("customer.svc/Customers('k')/Addresses", "anyone", "unchecked").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("customer.svc/Customers('k')/Addresses", "alice", "secret").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("customer.svc/ICSFileDownload").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("customer.svc/Customers('ICSFileDownload')").StatusCode);
         }
 
         [Fact]
@@ -74,6 +76,9 @@ namespace Milerel.DataServices.Tests
 
             var get = Send("customer.svc/Customers", headers: new[] { "Origin", "http://client.test" });
             Assert.Equal("http://client.test", Header(get, "Access-Control-Allow-Origin"));
+
+            var unlisted = Send("customer.svc/Customers", method: HttpMethod.Options, headers: new[] { "Origin", "http://other.test", "Access-Control-Request-Method", "GET" });
+            Assert.Null(Header(unlisted, "Access-Control-Allow-Origin"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using Milerel.DataServices.Common.Helpers;
 using Milerel.DataServices.Common.ServiceInfoDefinition;
 using Milerel.Logging;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Services;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace Milerel.DataServices.Core.Authentication
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         
         internal const string REQUEST_CACHE_KEY = "PDS_REQ_CACHE_KEY";
-        internal static Dictionary<string, Tuple<bool, List<ReqElementDetails>>> authCache = new Dictionary<string, Tuple<bool, List<ReqElementDetails>>>();
+        internal static ConcurrentDictionary<string, Tuple<bool, List<ReqElementDetails>>> authCache = new ConcurrentDictionary<string, Tuple<bool, List<ReqElementDetails>>>();
         
         private static object synclock = new object();
 
@@ -45,7 +46,7 @@ namespace Milerel.DataServices.Core.Authentication
                 lock (synclock)
                 {
                     if (!authCache.ContainsKey(cacheKey))
-                        authCache.Add(cacheKey, new Tuple<bool, List<ReqElementDetails>>(requireAuthentication, elementsAuthnDetails));
+                        authCache.TryAdd(cacheKey, new Tuple<bool, List<ReqElementDetails>>(requireAuthentication, elementsAuthnDetails));
                     else
                         requireAuthentication = authCache[cacheKey].Item1;
                 }
@@ -60,7 +61,7 @@ namespace Milerel.DataServices.Core.Authentication
         {
             string url = uri;
             List<string> names = new List<string>();
-            while (!url.EndsWith(".svc") && url.LastIndexOf("/") > -1)
+            while (!url.ToLower().EndsWith(".svc") && url.LastIndexOf("/") > -1)
             {
                 string entityName = "";
                 int pos = url.LastIndexOf("/") + 1;
@@ -81,7 +82,7 @@ namespace Milerel.DataServices.Core.Authentication
         private static string GetDataServiceName()
         {
             string uri = HttpContext.Current.Request.Url.AbsolutePath;
-            int pos = uri.IndexOf(".svc");
+            int pos = uri.ToLower().IndexOf(".svc");
             int servicenamePos = uri.Substring(0, pos).LastIndexOf('/');
             return uri.Substring(servicenamePos + 1, pos - servicenamePos).ToLower() + "svc";
         }

@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Configuration;
 using System.Text;
+using System.Text.RegularExpressions;
 using Milerel.DataServices.Common.Interfaces;
 using Milerel.Logging;
 using System.Security.Principal;
@@ -37,7 +38,7 @@ namespace Milerel.DataServices.Core.Authentication
             if (ConfigurationManager.AppSettings["EnableCrossDomainAjaxCall"] == "true")
             {
                 string origin = HttpContext.Current.Request.Headers["Origin"];
-                if (string.IsNullOrEmpty(origin))
+                if (string.IsNullOrEmpty(origin) || Array.IndexOf((ConfigurationManager.AppSettings["CrossDomainAllowedOrigins"] ?? "").Split(',', ' '), origin) < 0)
                     return;
                 HttpContext.Current.Response.AddHeader("Access-Control-Allow-Origin", origin);
 
@@ -75,7 +76,7 @@ namespace Milerel.DataServices.Core.Authentication
                             anonymousAccessRestricted = EntityAuthenRequirementCache.Add(HttpContext.Current.Request.Url.AbsolutePath.TrimEnd(new char[] { '/' }));
                         }
 
-                        if (HttpContext.Current.Request.Url.AbsolutePath.IndexOf("ICSFileDownload", StringComparison.InvariantCultureIgnoreCase) >= 0)
+                        if (Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, @"\.svc/ICSFileDownload/?$", RegexOptions.IgnoreCase))
                         {
                             anonymousAccessRestricted = false; //ICS Download Url doesn't go through authentication.
                         }
@@ -126,7 +127,7 @@ namespace Milerel.DataServices.Core.Authentication
         {
             if (IsRequestForData())
             {
-                if (HttpContext.Current.Request.Url.AbsolutePath.IndexOf("ICSFileDownload",StringComparison.InvariantCultureIgnoreCase) == -1)
+                if (!Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, @"\.svc/ICSFileDownload/?$", RegexOptions.IgnoreCase))
                 {
 
                     HttpApplication context = null;
@@ -219,7 +220,7 @@ namespace Milerel.DataServices.Core.Authentication
 
         private bool IsRequestForData()
         {
-            return HttpContext.Current.Request.Url.AbsolutePath.Contains(".svc") &&
+            return HttpContext.Current.Request.Url.AbsolutePath.ToLower().Contains(".svc") &&
                    !HttpContext.Current.Request.Url.AbsolutePath.ToLower().EndsWith("$metadata") &&
                    !HttpContext.Current.Request.Url.AbsolutePath.ToLower().EndsWith(".svc") &&
                    !HttpContext.Current.Request.Url.AbsolutePath.ToLower().EndsWith(".svc/");

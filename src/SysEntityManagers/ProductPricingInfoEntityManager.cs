@@ -91,9 +91,9 @@ namespace Milerel.DataServices.Core.SysEntityManagers
             }
             else
             {
-                if (apiParams.Filters.Count == 1)
+                if (apiParams.Filters.Count > 0)
                 {
-                    //enclose the existing condition in a group condition
+                    //enclose the existing conditions in a group condition, so that an added rate structure filter applies to all of them
                     apiParams.Filters.Insert(0, new MilerelApiFilterParam() { ExpressionOperator = "OpenGroup" });
                     apiParams.Filters.Add(new MilerelApiFilterParam() { ExpressionOperator = "CloseGroup" });
                 }

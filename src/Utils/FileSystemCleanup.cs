@@ -108,6 +108,8 @@ namespace Milerel.DataServices.Core.Utils
                     }
                     catch (Exception ex)
                     {
+                        _logger.Error(this.ErrorMessageHeader());
+                        _logger.ErrorException(string.Format("Class Name: FileSystemCleanup -An exception occurred while cleaning up {0}. The reported exception message was {1}. Process running as identity {2}\\{3}", rootPath, ex.Message, Environment.UserDomainName, Environment.UserName), ex);
                         DeleteSemaphore();
                     }
                 }                    
@@ -196,6 +198,11 @@ namespace Milerel.DataServices.Core.Utils
                 try
                 {
                     System.IO.Directory.Delete(DirectoryName);
+                }
+                catch (UnauthorizedAccessException ex)
+                {
+                    _logger.Warn(this.ErrorMessageHeader());
+                    _logger.WarnException(string.Format("Class Name: FileSystemCleanup - Unauthorized access exception while attempting to delete Directory {0}. Process running as identity {1}\\{2}", DirectoryName, Environment.UserDomainName, Environment.UserName), ex);
                 }
                 catch (IOException ex)
                 {
