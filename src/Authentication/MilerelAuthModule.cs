@@ -12,6 +12,7 @@ namespace Milerel.DataServices.Core.Authentication
 {
     public class MilerelAuthModule : IHttpModule
     {
+        private const string ICS_FILE_DOWNLOAD_PATH = @"\.svc/ICSFileDownload/?$";
         private MilerelMembershipProvider membershipProvider;
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
@@ -76,7 +77,7 @@ namespace Milerel.DataServices.Core.Authentication
                             anonymousAccessRestricted = EntityAuthenRequirementCache.Add(HttpContext.Current.Request.Url.AbsolutePath.TrimEnd(new char[] { '/' }));
                         }
 
-                        if (Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, @"\.svc/ICSFileDownload/?$", RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, ICS_FILE_DOWNLOAD_PATH, RegexOptions.IgnoreCase))
                         {
                             anonymousAccessRestricted = false; //ICS Download Url doesn't go through authentication.
                         }
@@ -127,7 +128,7 @@ namespace Milerel.DataServices.Core.Authentication
         {
             if (IsRequestForData())
             {
-                if (!Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, @"\.svc/ICSFileDownload/?$", RegexOptions.IgnoreCase))
+                if (!Regex.IsMatch(HttpContext.Current.Request.Url.AbsolutePath, ICS_FILE_DOWNLOAD_PATH, RegexOptions.IgnoreCase))
                 {
 
                     HttpApplication context = null;
