@@ -1,6 +1,6 @@
 using Milerel.DataServices.Common.Helpers;
 using Milerel.DataServices.Core.Utils;
-using Milerel.Logging;
+using NLog;
 using System;
 using System.Configuration;
 using System.Web;

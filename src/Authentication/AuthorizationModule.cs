@@ -1,6 +1,6 @@
 using Milerel.DataServices.Common.Helpers;
 using Milerel.DataServices.Common.Interfaces;
-using Milerel.Logging;
+using NLog;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 using Milerel.DataServices.Common.Interfaces;
-using Milerel.Logging;
+using NLog;
 using System;
 using System.Data;
 using System.Linq;

@@ -1,7 +1,7 @@
 using Milerel.DataServices.Common.Exceptions;
 using Milerel.DataServices.Common.Helpers;
 using Milerel.DataServices.Common.ServiceInfoDefinition;
-using Milerel.Logging;
+using NLog;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using System.Configuration;
 using System.Text;
 using System.Text.RegularExpressions;
 using Milerel.DataServices.Common.Interfaces;
-using Milerel.Logging;
+using NLog;
 using System.Security.Principal;
 using Milerel.DataServices.Common.Helpers;
 

@@ -1,6 +1,6 @@
 using Milerel.DataServices.Common.Interfaces;
 using Milerel.DataServices.Common.MilerelAPIIntegration;
-using Milerel.Logging;
+using NLog;
 using System;
 using System.Linq;
 using System.Web;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Milerel.DataServices.Common.Helpers;
-using Milerel.Logging;
+using NLog;
 using System.IO;
 
 namespace Milerel.DataServices.Core.Utils
