@@ -19,7 +19,7 @@ namespace Milerel.DataServices.Core.Authentication
         private static object _syncLockGetAccessPoints = new object();
         private const string ACCESSPOINT_CACHE_KEY = "PDS_ACCESSPOINT_CACHE_KEY";
 
-        private const string CHECK_ACCESS_POINT_QUERRY = "SELECT dbo.udf_AuthorizeUserAccessPoint('{0}', '{1}', '{2}', '{3}')";
+        private const string CHECK_ACCESS_POINT_QUERY = "SELECT dbo.udf_AuthorizeUserAccessPoint('{0}', '{1}', '{2}', '{3}')";
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
@@ -119,7 +119,7 @@ namespace Milerel.DataServices.Core.Authentication
             {
                 string orgId = Milerel.DataServices.Common.Helpers.Utils.CurrentOrgIdOfAuthnUser;
                 string orgUnitId = Milerel.DataServices.Common.Helpers.Utils.CurrentOrgUnitIdOfAuthnUser;
-                string query = string.Format(CHECK_ACCESS_POINT_QUERRY, EscapeSqlLiteral(accessPointCode), EscapeSqlLiteral(userName), EscapeSqlLiteral(orgId), EscapeSqlLiteral(orgUnitId));
+                string query = string.Format(CHECK_ACCESS_POINT_QUERY, EscapeSqlLiteral(accessPointCode), EscapeSqlLiteral(userName), EscapeSqlLiteral(orgId), EscapeSqlLiteral(orgUnitId));
 
                 SimpleRequest req = new SimpleRequest("PSM_ACCESSPOINT", query, null);
                 rpc = new RequestSet();

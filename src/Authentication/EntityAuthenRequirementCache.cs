@@ -25,7 +25,7 @@ namespace Milerel.DataServices.Core.Authentication
         {
             bool requireAuthentication = true;
 
-            List<string> result = GetElementHierarchyFromAbsolutionUrl(uri);
+            List<string> result = GetElementHierarchyFromAbsoluteUrl(uri);
             string cacheKey = string.Join("/", result);
 
             HttpContext.Current.Items[REQUEST_CACHE_KEY] = cacheKey;
@@ -57,7 +57,7 @@ namespace Milerel.DataServices.Core.Authentication
             return requireAuthentication;
         }
 
-        private static List<string> GetElementHierarchyFromAbsolutionUrl(string uri)
+        private static List<string> GetElementHierarchyFromAbsoluteUrl(string uri)
         {
             string url = uri;
             List<string> names = new List<string>();
@@ -90,19 +90,19 @@ namespace Milerel.DataServices.Core.Authentication
         private static List<ReqElementDetails> GetElementsAuthnDetails(string uri, List<string> elementNames)
         {
             List<ReqElementDetails> results = new List<ReqElementDetails>();
-            ServiceInformation pathUriOrganizer;
+            ServiceInformation serviceInformation;
             DataServiceException dsException;
             try
             {
                 if (elementNames != null && elementNames.Count > 0)
                 {
-                    pathUriOrganizer = ReflectionHelper.ServiceInformation(ReflectionHelper.ServiceNamespaces[GetDataServiceName()]);
+                    serviceInformation = ReflectionHelper.ServiceInformation(ReflectionHelper.ServiceNamespaces[GetDataServiceName()]);
 
                     int currentElementIndex = elementNames.Count - 1;
                     Entity entity;
                     NavigationProperty navChild;
 
-                    entity = pathUriOrganizer.Entities.FirstOrDefault(o => o.EntitySetName == elementNames[currentElementIndex]);
+                    entity = serviceInformation.Entities.FirstOrDefault(o => o.EntitySetName == elementNames[currentElementIndex]);
 
                     if (entity != null)
                     {
@@ -119,11 +119,11 @@ namespace Milerel.DataServices.Core.Authentication
 
                             if (navChild != null)
                             {
-                                Association assocChild = pathUriOrganizer.Associations.FirstOrDefault(o => o.Name == navChild.AssociationName);
+                                Association assocChild = serviceInformation.Associations.FirstOrDefault(o => o.Name == navChild.AssociationName);
 
                                 if (assocChild != null)
                                 {
-                                    entity = pathUriOrganizer.Entities.FirstOrDefault(o => o.Name == assocChild.Dependent.Name);
+                                    entity = serviceInformation.Entities.FirstOrDefault(o => o.Name == assocChild.Dependent.Name);
                                     if (entity != null)
                                         results.Add(new ReqElementDetails
                                         {
@@ -155,7 +155,7 @@ namespace Milerel.DataServices.Core.Authentication
                     }
                     else
                     {
-                        ServiceOperation serOp = pathUriOrganizer.ServiceOperations.FirstOrDefault(o => o.Name == elementNames[0]);
+                        ServiceOperation serOp = serviceInformation.ServiceOperations.FirstOrDefault(o => o.Name == elementNames[0]);
                         if (serOp != null)
                         {
                             results.Add(new ReqElementDetails

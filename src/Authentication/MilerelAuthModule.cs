@@ -201,12 +201,12 @@ namespace Milerel.DataServices.Core.Authentication
                     
                     if (membershipProvider.ValidateUser(userName, password))
                     {
-                        DataServiceUser dummy = DataServicesUserCacheHelper.GetUserData(userName);
+                        DataServiceUser userData = DataServicesUserCacheHelper.GetUserData(userName);
 
                         GenericIdentity id = new GenericIdentity(userName, "Basic");
                         HttpContext.Current.Items["AuthUser"] = id.Name;
                         HttpContext.Current.Items["AuthUserData"] = password;
-                        _logger.Trace(string.Format("Authenticated User Details: User:{0}, OrgId:{1}, OrgUnitId:{2}, Currency:{3}, Language:{4}", Milerel.DataServices.Common.Helpers.Utils.CurrentAuthenticatedUserFromHttpRequest, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgIdOfAuthnUser, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgUnitIdOfAuthnUser, dummy.CurrencyCode, dummy.Language));
+                        _logger.Trace(string.Format("Authenticated User Details: User:{0}, OrgId:{1}, OrgUnitId:{2}, Currency:{3}, Language:{4}", Milerel.DataServices.Common.Helpers.Utils.CurrentAuthenticatedUserFromHttpRequest, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgIdOfAuthnUser, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgUnitIdOfAuthnUser, userData.CurrencyCode, userData.Language));
                         return true;
                     }
                 }

@@ -14,11 +14,11 @@ namespace Milerel.DataServices.Core.SysEntityManagers
         {
             var current = Assembly.GetExecutingAssembly();
 
-            var type = current.CreateInstance(string.Format("Milerel.DataServices.Core.SysEntityManagers.{0}EntityManager", pluralizedTypeName));
-            if (type == null)
+            var entityManager = current.CreateInstance(string.Format("Milerel.DataServices.Core.SysEntityManagers.{0}EntityManager", pluralizedTypeName));
+            if (entityManager == null)
                 throw new Exception(string.Format("Could not find EntityManager for type '{0}' in '{1}'", pluralizedTypeName, current.FullName));
 
-            return type as IEntityManager;
+            return entityManager as IEntityManager;
         }
     }
 }

@@ -46,14 +46,14 @@ namespace Milerel.DataServices.Core.SysEntityManagers
 
             try
             {
-                var GetProductPriceCacheForEntities = TIMSS.API.CachedApplicationData.ApplicationDataCache.GetType().GetMethod("GetProductPriceCacheForEntities");
+                var GetProductPriceCacheForEntitiesMethod = TIMSS.API.CachedApplicationData.ApplicationDataCache.GetType().GetMethod("GetProductPriceCacheForEntities");
 
-                if (GetProductPriceCacheForEntities != null)
+                if (GetProductPriceCacheForEntitiesMethod != null)
                 {
-                    object[] getProductPricingInfoForCacheParams = new object[] { apiParams, null, null };
+                    object[] getProductPriceCacheForEntitiesParams = new object[] { apiParams, null, null };
 
-                    object getProductPricingInfoForCacheResult = GetProductPriceCacheForEntities.Invoke(TIMSS.API.CachedApplicationData.ApplicationDataCache, getProductPricingInfoForCacheParams);
-                    return (APIReturnCollection)getProductPricingInfoForCacheResult;
+                    object getProductPriceCacheForEntitiesResult = GetProductPriceCacheForEntitiesMethod.Invoke(TIMSS.API.CachedApplicationData.ApplicationDataCache, getProductPriceCacheForEntitiesParams);
+                    return (APIReturnCollection)getProductPriceCacheForEntitiesResult;
                 }
                 else
                 {
