@@ -17,8 +17,7 @@ namespace Milerel.DataServices.Core
         {
             if (!TIMSS.MilerelInitializer.SystemWasInitialized)
             {
-                string appPath = null; 
-                appPath = ConfigurationManager.AppSettings.Get("AppPath");
+                string appPath = ConfigurationManager.AppSettings.Get("AppPath");
                 if (string.IsNullOrEmpty(appPath) || string.Compare(appPath, "WEB") == 0)
                 {
                     appPath = HttpRuntime.AppDomainAppPath;

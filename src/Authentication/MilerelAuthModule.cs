@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Milerel.DataServices.Common.Interfaces;
 using NLog;
-using System.Security.Principal;
 using Milerel.DataServices.Common.Helpers;
 
 namespace Milerel.DataServices.Core.Authentication
@@ -104,7 +103,7 @@ namespace Milerel.DataServices.Core.Authentication
                     }
                 }
             }
-            catch (System.Threading.ThreadAbortException thridAbortException)
+            catch (System.Threading.ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -117,7 +116,7 @@ namespace Milerel.DataServices.Core.Authentication
                     {
                         SendAuthHeader(app);
                     }
-                    catch (System.Threading.ThreadAbortException thridAbortException) { }
+                    catch (System.Threading.ThreadAbortException) { }
                 }
                 else
                     throw;
@@ -144,7 +143,7 @@ namespace Milerel.DataServices.Core.Authentication
                             context.Response.End();
                         }
                     }
-                    catch (System.Threading.ThreadAbortException thrdException)
+                    catch (System.Threading.ThreadAbortException)
                     {
                         throw;
                     }
@@ -203,8 +202,7 @@ namespace Milerel.DataServices.Core.Authentication
                     {
                         DataServiceUser userData = DataServicesUserCacheHelper.GetUserData(userName);
 
-                        GenericIdentity id = new GenericIdentity(userName, "Basic");
-                        HttpContext.Current.Items["AuthUser"] = id.Name;
+                        HttpContext.Current.Items["AuthUser"] = userName;
                         HttpContext.Current.Items["AuthUserData"] = password;
                         _logger.Trace(string.Format("Authenticated User Details: User:{0}, OrgId:{1}, OrgUnitId:{2}, Currency:{3}, Language:{4}", Milerel.DataServices.Common.Helpers.Utils.CurrentAuthenticatedUserFromHttpRequest, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgIdOfAuthnUser, Milerel.DataServices.Common.Helpers.Utils.CurrentOrgUnitIdOfAuthnUser, userData.CurrencyCode, userData.Language));
                         return true;
@@ -212,7 +210,7 @@ namespace Milerel.DataServices.Core.Authentication
                 }
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.Error(string.Format("TryAuthenticate failed with ERROR for authHeader: {0}", context.Request.Headers["Authorization"] == null ? "NULL" : "(hidden)"));
                 throw;

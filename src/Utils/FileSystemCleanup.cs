@@ -225,16 +225,14 @@ namespace Milerel.DataServices.Core.Utils
         //Using System.Threading.Timer for Cleanup process mechanism.
         protected void IsTimeToRun(Object runParams)
         {
-            String[] timeParams = TimeOfDayToCleanup.Split(Convert.ToChar(":")); //getting Individual params of TimeOfDayToCleanUp
+            String[] timeParams = TimeOfDayToCleanup.Split(':'); //getting Individual params of TimeOfDayToCleanUp
 
             int hour, minute;
             if (timeParams.Length == 2 && Int32.TryParse(timeParams[0], out hour) && Int32.TryParse(timeParams[1], out minute)
                 && DateTime.Now.TimeOfDay.Hours == hour && DateTime.Now.TimeOfDay.Minutes == minute)
             {
-                Thread th;
                 //If time is right Start the Thread with new params..
-                th = new Thread(Cleanup);
-                th.Start();
+                new Thread(Cleanup).Start();
             }
         }
     }
